@@ -1096,9 +1096,9 @@ namespace PelveTra.ActiveDirectory {
 				this.Office = Collection["physicalDeliveryOfficeName"][0] as string;
 			}
 			if (Collection.Contains("pwdLastSet")) {
-				// Any non-zero value, including a real timestamp, is recorded as -1. Only an exact
-				// boxed 0 maps to 0.
-				this.PasswordLastSet = (Collection["pwdLastSet"][0].Equals(0)) ? 0 : -1;
+				// Any non-zero value, including a real timestamp, is recorded as -1. Only 0, read
+				// as the directory's 64-bit large integer, maps to 0.
+				this.PasswordLastSet = (Convert.ToInt64(Collection["pwdLastSet"][0]) == 0) ? 0 : -1;
 			}
 			if (Collection.Contains("accountExpires")) {   //IF members dictionary contains the accountExpires
 				long longaccountexpires = Convert.ToInt64(Convert.ToInt64(Collection["accountExpires"][0]));
@@ -1242,7 +1242,7 @@ namespace PelveTra.ActiveDirectory {
 			}
 			if (Collection.Contains("pwdLastSet")) {
 				// Same collapse as above: only 0 stays 0, and everything else becomes -1.
-				this.PasswordLastSet = (Collection["pwdLastSet"][0].Equals(0)) ? 0 : -1;
+				this.PasswordLastSet = (Convert.ToInt64(Collection["pwdLastSet"][0]) == 0) ? 0 : -1;
 			}
 			if (Collection.Contains("accountExpires")) {   //IF members dictionary contains the accountExpires
 				long longaccountexpires = Convert.ToInt64(Convert.ToInt64(Collection["accountExpires"][0]));
