@@ -16,10 +16,12 @@ dir=$(mktemp -d)
 conf=$dir/etc/smb.conf
 pid=
 cleanup() {
-	[ -n "$pid" ] && kill "$pid" 2>/dev/null && wait "$pid" 2>/dev/null
+	set +e
+	[ -n "$pid" ] && kill "$pid" && wait "$pid"
 	rm -rf "$dir"
-}
+} 2>/dev/null
 trap cleanup EXIT
+trap 'exit 1' INT TERM
 
 samba-tool domain provision --targetdir="$dir" --realm=EXAMPLE.TEST --domain=EXAMPLE \
 	--host-name=dc1 --server-role=dc --dns-backend=NONE --adminpass="$admin_password" \
@@ -28,12 +30,18 @@ samba-tool domain provision --targetdir="$dir" --realm=EXAMPLE.TEST --domain=EXA
 # Only the LDAP server runs. Without this line Samba refuses simple binds over plain LDAP.
 sed -i 's/^\[global\]$/[global]\n\tldap server require strong auth = no/' "$conf"
 
-# The sample data: OU=Staff, alice and bob, Sales holding alice, Managers holding Sales.
+# The sample data: OU=Staff; alice, and bob who must change his password; Sales holding alice;
+# Managers holding Sales.
 tool() { samba-tool "$@" -s "$conf" >/dev/null; }
 tool ou add OU=Staff
-tool user add alice 'Al1ce!Passw0rd' --given-name=Alice --initials=B --surname=Archer \
-	--mail-address=alice@example.test --department=Sales
-tool user add bob 'B0b!Passw0rd' --given-name=Bob --surname=Baker
+tool user add alice 'Al1ce!Passw0rd' --use-username-as-cn --given-name=Alice --initials=B \
+	--surname=Archer --mail-address=alice@example.test --department=Sales
+tool user add bob 'B0b!Passw0rd' --use-username-as-cn --given-name=Bob --surname=Baker \
+	--must-change-at-next-login
+# samba-tool stores initials as "B."; its editor step takes the dot off again.
+printf '#!/bin/sh\nsed -i "s/^initials: B\\.$/initials: B/" "$1"\n' >"$dir/editor"
+chmod +x "$dir/editor"
+tool user edit alice --editor="$dir/editor"
 tool group add Sales
 tool group add Managers
 tool group addmembers Sales alice

@@ -1257,6 +1257,9 @@ namespace PelveTra.ActiveDirectory {
 			if (Collection.Contains("postOfficeBox")) {
 				this.POBox = Collection["postOfficeBox"][0] as string;
 			}
+			if (Collection.Contains("primaryGroupID")) {
+				this.PrimaryGroupID = (int?)Collection["primaryGroupID"][0] ?? 0;
+			}
 			if (Collection.Contains("profilePath")) {
 				this.ProfilePath = Collection["profilePath"][0] as string;
 			}
@@ -1632,8 +1635,8 @@ namespace PelveTra.ActiveDirectory {
 				using (DirectoryEntry deUser = Search.ForDirectoryEntry("objectSid", ObjectSIDString)) {
 					ActiveDirectorySecurity sec = deUser.ObjectSecurity;
 					// Both explicit and inherited rules are read, with identities translated to
-					// account names, so the string comparisons below can match "EVERYONE" and "NT
-					// AUTHORITY\SELF".
+					// account names, so the comparisons below can match "Everyone", in any case,
+					// and "NT AUTHORITY\SELF".
 					AuthorizationRuleCollection rules = sec.GetAccessRules(true, true, typeof(NTAccount));
 					foreach (ActiveDirectoryAccessRule ace in rules) {
 						// Only the ACEs for the change password right are of interest.
@@ -1641,7 +1644,7 @@ namespace PelveTra.ActiveDirectory {
 							// If the ACE for the user object has the Deny of the objectType for change password
 							// we change the accesscontrol type based on the Value parameter / boolean setting
 							// from TRUE/FALSE.
-							if (ace.IdentityReference.Value == "EVERYONE" || ace.IdentityReference.Value == @"NT AUTHORITY\SELF") {
+							if (string.Equals(ace.IdentityReference.Value, "EVERYONE", StringComparison.OrdinalIgnoreCase) || ace.IdentityReference.Value == @"NT AUTHORITY\SELF") {
 								ActiveDirectoryAccessRule modifiedRule = null;
 								// A Deny rule is rebuilt with the same identity, rights, object
 								// type and inheritance as the matched rule. Value true adds that
@@ -1705,9 +1708,10 @@ namespace PelveTra.ActiveDirectory {
 				if (string.IsNullOrEmpty(NewPassword)) {
 					throw new Exception("Must specify a 'NewPassword' for User Creation.");
 				}
-				// The new child is named "CN=" plus CommonName and has the "User" class.
-				// SetPassword is invoked on it before the first commit.
+				// The new child is named "CN=" plus CommonName and has the "User" class. It is
+				// committed first, since SetPassword needs the entry to exist on the server.
 				using (DirectoryEntry deUser = Container.Children.Add("CN=" + CommonName, "User")) {
+					deUser.CommitChanges();
 					deUser.Invoke("SetPassword", new object[] { NewPassword });
 					deUser.CommitChanges();
 					// objectSid is assigned by the server, so the cache is refreshed after the

@@ -267,7 +267,11 @@ namespace System.DirectoryServices
 			}
 			finally
 			{
-				conn.Disconnect();
+				// Disconnect aborts the connection's reader thread, which can crash Mono in a test
+				// host; after an unbind the server closes the connection and the reader ends.
+				conn.SendRequest(new LdapUnbindRequest(null), null);
+				for (int wait = 0; conn.Connected && wait < 100; wait++)
+					Threading.Thread.Sleep(10);
 			}
 		}
 

@@ -71,14 +71,14 @@ namespace System.DirectoryServices
 			string[] attributes = new string[propertiesToLoad.Count];
 			propertiesToLoad.CopyTo(attributes, 0);
 			LdapSearchConstraints constraints = new LdapSearchConstraints();
-			constraints.MaxResults = SizeLimit;
+			constraints.MaxResults = 0;
 			if (Sort != null)
-				constraints.setControls(new LdapSortControl(new LdapSortKey(Sort.PropertyName, Sort.Direction == SortDirection.Descending), false));
+				constraints.setControls(new LdapSortControl(new LdapSortKey(Sort.PropertyName, Sort.Direction == SortDirection.Descending), true));
 			return new SearchResultCollection(root.Use(conn =>
 			{
 				List<SearchResult> found = new List<SearchResult>();
 				LdapSearchResults results = conn.Search(root.DN, LdapConnection.SCOPE_SUB, Filter, attributes.Length > 0 ? attributes : null, false, constraints);
-				while (results.hasMore())
+				while (results.hasMore() && (SizeLimit <= 0 || found.Count < SizeLimit))
 				{
 					try
 					{
