@@ -50,6 +50,17 @@ namespace System.DirectoryServices
 			return rules;
 		}
 
+		/// <summary>
+		/// Mono's DiscretionaryAcl.RemoveAccess is not implemented, so a Remove takes out the ACEs
+		/// that match the rule exactly, as RemoveSpecific does.
+		/// </summary>
+		protected override bool ModifyAccess(AccessControlModification modification, AccessRule rule, out bool modified)
+		{
+			if (modification == AccessControlModification.Remove)
+				modification = AccessControlModification.RemoveSpecific;
+			return base.ModifyAccess(modification, rule, out modified);
+		}
+
 		public override AccessRule AccessRuleFactory(IdentityReference identityReference, int accessMask, bool isInherited,
 			InheritanceFlags inheritanceFlags, PropagationFlags propagationFlags, AccessControlType type)
 		{

@@ -152,7 +152,7 @@ namespace System.DirectoryServices
 					foreach (object value in property.Value)
 					{
 						if (value is byte[])
-							attribute.addValue((sbyte[])(Array)value);
+							attribute.addValue(Signed((byte[])value));
 						else
 							attribute.addValue(Convert.ToString(value, CultureInfo.InvariantCulture));
 					}
@@ -172,7 +172,7 @@ namespace System.DirectoryServices
 					conn.Modify(dn, changes.ToArray());
 				if (securityChanged)
 				{
-					sbyte[] descriptor = (sbyte[])(Array)objectSecurity.GetSecurityDescriptorBinaryForm();
+					sbyte[] descriptor = Signed(objectSecurity.GetSecurityDescriptorBinaryForm());
 					conn.Modify(dn, new LdapModification(LdapModification.REPLACE, new LdapAttribute("nTSecurityDescriptor", descriptor)), DaclOnly());
 				}
 				return dn;
@@ -213,8 +213,7 @@ namespace System.DirectoryServices
 			switch (methodName.ToLowerInvariant())
 			{
 				case "setpassword":
-					byte[] password = Encoding.Unicode.GetBytes("\"" + args[0] + "\"");
-					attribute = new LdapAttribute("unicodePwd", (sbyte[])(Array)password);
+					attribute = new LdapAttribute("unicodePwd", Signed(Encoding.Unicode.GetBytes("\"" + args[0] + "\"")));
 					break;
 				case "add":
 				case "remove":
@@ -291,6 +290,13 @@ namespace System.DirectoryServices
 			foreach (string part in domain.Split(','))
 				dns.Append(dns.Length > 0 ? "." : "").Append(part.Substring(part.IndexOf('=') + 1));
 			return username + "@" + dns;
+		}
+
+		static sbyte[] Signed(byte[] value)
+		{
+			sbyte[] signed = new sbyte[value.Length];
+			Buffer.BlockCopy(value, 0, signed, 0, value.Length);
+			return signed;
 		}
 
 		static int RdnLength(string dn)
