@@ -63,6 +63,16 @@ namespace PelveTra.Tests
 		}
 
 		[Fact]
+		public void SearchExOpensANamedConnectionFromTheConfiguration()
+		{
+			using (SearchEx search = new SearchEx("example"))
+			{
+				Assert.Equal(AliceDN, search.ForUser("alice").DistinguishedName);
+			}
+			Assert.Throws<KeyNotFoundException>(() => new SearchEx("unknown"));
+		}
+
+		[Fact]
 		public void ForUserFillsTheFields()
 		{
 			User alice = Search.ForUser("alice");
