@@ -34,6 +34,7 @@ namespace PelveTra.Tests
 		{
 			Assert.True(Methods.Authenticate("alice", AlicePassword));
 			Assert.False(Methods.Authenticate("alice", "Wr0ng!Passw0rd"));
+			Assert.False(Methods.Authenticate("alice", ""));
 		}
 
 		[Fact]

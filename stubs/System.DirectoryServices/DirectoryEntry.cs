@@ -87,9 +87,10 @@ namespace System.DirectoryServices
 			{
 				if (properties == null)
 				{
+					LdapEntry entry = schemaClassName == null ? Use(conn => conn.Read(dn)) : null;
 					properties = new PropertyCollection();
-					if (schemaClassName == null)
-						Load(Use(conn => conn.Read(dn)));
+					if (entry != null)
+						Load(entry);
 				}
 				return properties;
 			}
@@ -235,8 +236,8 @@ namespace System.DirectoryServices
 		}
 
 		/// <summary>
-		/// Connects and binds, runs the operation and disconnects. A path without a DN gets the
-		/// defaultNamingContext here.
+		/// Connects and binds, runs the operation and closes the connection. A path without a DN
+		/// gets the defaultNamingContext here.
 		/// </summary>
 		internal T Use<T>(Func<LdapConnection, T> operation)
 		{
@@ -256,12 +257,15 @@ namespace System.DirectoryServices
 				}
 				if (!string.IsNullOrEmpty(username))
 				{
+					// A simple bind with an empty password is anonymous, where Negotiate fails.
+					if ((authenticationType & AuthenticationTypes.Secure) != 0 && string.IsNullOrEmpty(password))
+						throw new LdapException("Invalid Credentials", LdapException.INVALID_CREDENTIALS, "empty password");
 					if ((authenticationType & AuthenticationTypes.Secure) != 0)
 						username = NegotiateName(conn, username);
 					conn.Bind(LdapConnection.Ldap_V3, username, password);
 				}
 				if (dn == null)
-					dn = conn.Read("", new[] { "defaultNamingContext" }).getAttribute("defaultNamingContext").StringValue;
+					dn = DefaultNamingContext(conn);
 				return operation(conn);
 			}
 			finally
@@ -285,11 +289,15 @@ namespace System.DirectoryServices
 				return username.Substring(slash + 1) + "@" + username.Substring(0, slash);
 			if (slash >= 0 || username.Contains("@") || username.Contains("="))
 				return username;
-			string domain = conn.Read("", new[] { "defaultNamingContext" }).getAttribute("defaultNamingContext").StringValue;
 			StringBuilder dns = new StringBuilder();
-			foreach (string part in domain.Split(','))
+			foreach (string part in DefaultNamingContext(conn).Split(','))
 				dns.Append(dns.Length > 0 ? "." : "").Append(part.Substring(part.IndexOf('=') + 1));
 			return username + "@" + dns;
+		}
+
+		static string DefaultNamingContext(LdapConnection conn)
+		{
+			return conn.Read("", new[] { "defaultNamingContext" }).getAttribute("defaultNamingContext").StringValue;
 		}
 
 		static sbyte[] Signed(byte[] value)
