@@ -211,7 +211,8 @@ namespace System.DirectoryServices
 		{
 			LdapAttribute attribute;
 			int op = LdapModification.REPLACE;
-			switch (methodName.ToLowerInvariant())
+			string method = methodName.ToLowerInvariant();
+			switch (method)
 			{
 				case "setpassword":
 					attribute = new LdapAttribute("unicodePwd", Signed(Encoding.Unicode.GetBytes("\"" + args[0] + "\"")));
@@ -219,7 +220,7 @@ namespace System.DirectoryServices
 				case "add":
 				case "remove":
 					attribute = new LdapAttribute("member", new DirectoryEntry((string)args[0]).DN);
-					op = methodName.ToLowerInvariant() == "add" ? LdapModification.ADD : LdapModification.DELETE;
+					op = method == "add" ? LdapModification.ADD : LdapModification.DELETE;
 					break;
 				default:
 					throw new NotSupportedException(methodName);
@@ -257,11 +258,13 @@ namespace System.DirectoryServices
 				}
 				if (!string.IsNullOrEmpty(username))
 				{
-					// A simple bind with an empty password is anonymous, where Negotiate fails.
-					if ((authenticationType & AuthenticationTypes.Secure) != 0 && string.IsNullOrEmpty(password))
-						throw new LdapException("Invalid Credentials", LdapException.INVALID_CREDENTIALS, "empty password");
 					if ((authenticationType & AuthenticationTypes.Secure) != 0)
+					{
+						// A simple bind with an empty password is anonymous, where Negotiate fails.
+						if (string.IsNullOrEmpty(password))
+							throw new LdapException("Invalid Credentials", LdapException.INVALID_CREDENTIALS, "empty password");
 						username = NegotiateName(conn, username);
+					}
 					conn.Bind(LdapConnection.Ldap_V3, username, password);
 				}
 				if (dn == null)

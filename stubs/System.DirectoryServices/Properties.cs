@@ -116,10 +116,12 @@ namespace System.DirectoryServices
 		internal static object[] Values(LdapAttribute attribute)
 		{
 			List<object> values = new List<object>();
+			string name = LdapAttribute.getBaseName(attribute.Name).ToLowerInvariant();
 			string[] strings = attribute.StringValueArray;
+			sbyte[][] bytes = attribute.ByteValueArray;
 			for (int i = 0; i < strings.Length; i++)
 			{
-				switch (LdapAttribute.getBaseName(attribute.Name).ToLowerInvariant())
+				switch (name)
 				{
 					case "useraccountcontrol":
 					case "primarygroupid":
@@ -138,7 +140,7 @@ namespace System.DirectoryServices
 					case "objectguid":
 					case "tokengroups":
 					case "ntsecuritydescriptor":
-						values.Add(Bytes(attribute.ByteValueArray[i]));
+						values.Add(Bytes(bytes[i]));
 						break;
 					default:
 						values.Add(strings[i]);
