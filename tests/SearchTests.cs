@@ -50,6 +50,7 @@ namespace PelveTra.Tests
 			using (SearchEx search = new SearchEx(DomainPath, @"EXAMPLE\Administrator", adminPassword))
 			{
 				Assert.Null(search.ForUser("alice", "Wr0ng!Passw0rd"));
+				Assert.Equal(AliceDN, search.ForUser("alice").DistinguishedName);
 			}
 		}
 
@@ -127,7 +128,7 @@ namespace PelveTra.Tests
 			{
 				Assert.Equal("alice", entry.Properties["cn"].Value);
 			}
-			Assert.Throws<NullReferenceException>(() => Search.ForDirectoryEntry("sAMAccountName", "nobody"));
+			Assert.Null(Search.ForDirectoryEntry("sAMAccountName", "nobody"));
 		}
 
 		[Fact]

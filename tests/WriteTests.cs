@@ -26,12 +26,31 @@ namespace PelveTra.Tests
 			return Search.ForUser("objectSid", user.ObjectSIDString);
 		}
 
+		static string AddGroup(string name, params string[] members)
+		{
+			using (DirectoryEntry entry = Container("CN=Users").Children.Add("CN=" + name, "group"))
+			{
+				foreach (string member in members)
+					entry.Properties["member"].Add(member);
+				entry.CommitChanges();
+			}
+			return "CN=" + name + ",CN=Users,DC=example,DC=test";
+		}
+
 		[Fact]
 		public void CreateReturnsTheNewUser()
 		{
 			User user = User.Create(Container("CN=Users"), "Carol Create", Password);
 			Assert.Equal("Carol Create", user.CommonName);
 			Assert.StartsWith("S-1-5-21-", user.ObjectSIDString);
+			using (DirectoryEntry entry = Search.ForDirectoryEntry("objectSid", user.ObjectSIDString))
+			{
+				// 0 means never expires too.
+				entry.Properties["accountExpires"].Value = 0;
+				entry.CommitChanges();
+				Assert.Equal(DateTime.MaxValue, new User(entry).AccountExpires);
+			}
+			Assert.Equal(DateTime.MaxValue, Reload(user).AccountExpires);
 			Assert.Equal("Create Error.", Assert.Throws<Exception>(() => User.Create(Container("CN=Users"), "", Password)).Message);
 		}
 
@@ -107,12 +126,21 @@ namespace PelveTra.Tests
 		}
 
 		[Fact]
+		public void UserGroupsEndAtACycleAndKeepEscapedCommas()
+		{
+			User user = User.Create(Container("CN=Users"), "Hank Groups", Password);
+			string ringOne = AddGroup("Ring One", user.DistinguishedName);
+			Group one = Search.ForGroup("cn", "Ring One");
+			one.AddMember(AddGroup("Ring Two", ringOne));
+			one.SaveChanges();
+			AddGroup(@"Team\, East", user.DistinguishedName);
+			Assert.Equal(new[] { "Ring One", "Ring Two", "Team, East" }, Reload(user).Groups.OrderBy(g => g));
+		}
+
+		[Fact]
 		public void GroupSaveChangesWritesMembersAndName()
 		{
-			using (DirectoryEntry entry = Container("CN=Users").Children.Add("CN=Project", "group"))
-			{
-				entry.CommitChanges();
-			}
+			AddGroup("Project");
 			const string Bob = "CN=bob,CN=Users,DC=example,DC=test";
 			Group group = Search.ForGroup("cn", "Project");
 			Assert.True(group.AddMember(Bob));
@@ -125,6 +153,16 @@ namespace PelveTra.Tests
 			group.SaveChanges();
 			Assert.Empty(Search.ForGroup("cn", "Project Renamed").Members);
 			Assert.Null(Search.ForGroup("cn", "Project"));
+
+			// A group whose entry holds no account name still saves.
+			using (DirectoryEntry entry = Search.ForDirectoryEntry("cn", "Project Renamed"))
+			{
+				entry.RefreshCache(new[] { "objectSid", "cn" });
+				group = new Group(entry);
+			}
+			group.AddMember(Bob);
+			group.SaveChanges();
+			Assert.Equal(new[] { Bob }, Search.ForGroup("cn", "Project Renamed").Members);
 		}
 	}
 }

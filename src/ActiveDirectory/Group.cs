@@ -276,7 +276,7 @@ namespace PelveTra.ActiveDirectory
 				using (DirectoryEntry Group = Search.ForDirectoryEntry("objectSid", this.ObjectSIDString))
 				{
 					// Compared against the stored value, so an unchanged name is not written back.
-					if ((!this.SAMAccountName.Equals(Group.Properties["sAMAccountName"].Value)) && (_PropertiesLoaded.Contains("sAMAccountName")))
+					if ((!object.Equals(this.SAMAccountName, Group.Properties["sAMAccountName"].Value)) && (_PropertiesLoaded.Contains("sAMAccountName")))
 					{
 						Group.Properties["sAMAccountName"].Value = this.SAMAccountName;
 					}
@@ -285,13 +285,13 @@ namespace PelveTra.ActiveDirectory
 						if (MemberActions[key] == MemberAction.Add)
 						{
 							// Members are passed as LDAP paths built from their distinguished
-							// names.
-							Group.Invoke("Add", "LDAP://" + key);
+							// names, in which a '/' is escaped as "\/".
+							Group.Invoke("Add", "LDAP://" + key.Replace("/", "\\/"));
 							AddKeys.Add(key);
 						}
 						else if (MemberActions[key] == MemberAction.Remove)
 						{
-							Group.Invoke("Remove", "LDAP://" + key);
+							Group.Invoke("Remove", "LDAP://" + key.Replace("/", "\\/"));
 							RemoveKeys.Add(key);
 						}
 					}

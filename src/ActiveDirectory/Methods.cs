@@ -129,7 +129,7 @@ namespace PelveTra.ActiveDirectory
 				subauthorityCount = Convert.ToInt16(ObjectSID[1]);
 				if ((ObjectSID[2] != 0) || (ObjectSID[3] != 0))
 				{
-					string sAuth = string.Format("0x{0:2x}{1:2x}{2:2x}{3:2x}{4:2x}{5:2x}", (short)ObjectSID[2], (short)ObjectSID[3], (short)ObjectSID[4], (short)ObjectSID[5], (short)ObjectSID[6], (short)ObjectSID[7]);
+					string sAuth = string.Format("0x{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}{5:x2}", (short)ObjectSID[2], (short)ObjectSID[3], (short)ObjectSID[4], (short)ObjectSID[5], (short)ObjectSID[6], (short)ObjectSID[7]);
 					SB.Append("-");
 					SB.Append(sAuth);
 				}

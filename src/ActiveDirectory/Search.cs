@@ -126,8 +126,7 @@ namespace PelveTra.ActiveDirectory
         }
 
         /// <summary>
-        /// FindOne returns null when nothing matches, so with no match the GetDirectoryEntry call
-        /// throws a NullReferenceException instead of returning null.
+        /// Returns null when nothing matches.
         /// </summary>
         public static DirectoryEntry ForDirectoryEntry(string Key, string Value)
         {
@@ -142,7 +141,7 @@ namespace PelveTra.ActiveDirectory
                     entry = searcher.FindOne();
                 }
 
-                return entry.GetDirectoryEntry();
+                return entry == null ? null : entry.GetDirectoryEntry();
             }
             catch { throw; }
         }
@@ -317,13 +316,16 @@ namespace PelveTra.ActiveDirectory
 
                     // FindAll starts the query, but results are read page by page while the
                     // collection is enumerated. That enumeration happens after the searcher is
-                    // disposed and the collection itself is never disposed.
+                    // disposed, and the collection is disposed after it.
                     searchresult = searcher.FindAll();
                 }
 
-                foreach (SearchResult result in searchresult)
+                using (searchresult)
                 {
-                    retVal.Add(new User(result.Properties));
+                    foreach (SearchResult result in searchresult)
+                    {
+                        retVal.Add(new User(result.Properties));
+                    }
                 }
             }
             catch { throw; }
@@ -426,9 +428,12 @@ namespace PelveTra.ActiveDirectory
                     searchresult = searcher.FindAll();
                 }
 
-                foreach (SearchResult result in searchresult)
+                using (searchresult)
                 {
-                    retVal.Add(new Group(result.Properties));
+                    foreach (SearchResult result in searchresult)
+                    {
+                        retVal.Add(new Group(result.Properties));
+                    }
                 }
             }
             catch { throw; }

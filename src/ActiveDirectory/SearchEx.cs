@@ -62,13 +62,16 @@ namespace PelveTra.ActiveDirectory
         /// <summary>
         /// Validates the password and then loads the user. With a root set, the root's credentials
         /// are replaced and reading NativeObject forces a bind, which fails on a bad password. The
-        /// root then keeps the user's credentials for later searches. Without a root,
+        /// root then keeps the user's credentials for later searches, or gets its own back after a
+        /// failed login. Without a root,
         /// Methods.Authenticate checks the login instead. Returns null when the login fails.
         /// </summary>
         public User ForUser(string username,string password)
         {
             if (searchRoot != null)
             {
+                string rootUsername = searchRoot.Username;
+                string rootPassword = searchRoot.Password;
                 searchRoot.Username = username;
                 searchRoot.Password = password;
                 try
@@ -77,6 +80,8 @@ namespace PelveTra.ActiveDirectory
                 }
                 catch
                 {
+                    searchRoot.Username = rootUsername;
+                    searchRoot.Password = rootPassword;
                     return null;
                 }
             }

@@ -5,6 +5,8 @@ using System.DirectoryServices;
 using System.Security.Principal;
 using System.Security.AccessControl;
 using System.Runtime.InteropServices;
+using System.Reflection;
+using System.Text.RegularExpressions;
 
 namespace PelveTra.ActiveDirectory {
 	/// <summary>
@@ -342,7 +344,7 @@ namespace PelveTra.ActiveDirectory {
 					_Groups = new List<string>();
 
 					foreach (string group in this.MemberOf) {
-						List<string> nestedGroups = PopulateMemberOf(group);
+						List<string> nestedGroups = PopulateMemberOf(group, new List<string>());
 
 						foreach (string nestedGroup in nestedGroups) {
 							if (!_Groups.Contains(nestedGroup)) {
@@ -857,7 +859,9 @@ namespace PelveTra.ActiveDirectory {
 					}
 
 					// PasswordLastSet - Set Expire the Password
-					if (_PropertiesLoaded.Contains("pwdLastSet") && !object.Equals(deUser.Properties["pwdLastSet"].Value, this.PasswordLastSet)) {
+					// The directory value is collapsed to 0 or -1 as on load, so an unchanged state is
+					// not written back; writing -1 would restart the password's age.
+					if (_PropertiesLoaded.Contains("pwdLastSet") && ((LargeIntegerToInt64(deUser.Properties["pwdLastSet"].Value) == 0) ? 0 : -1) != this.PasswordLastSet) {
 						// Reset only uses values 0 or -1.  0 requires a change at next login, and -1 sets it to the current time to reset.
 						if (this.PasswordLastSet == 0 || this.PasswordLastSet == -1) {
 							this.SetPropertyValue(deUser, "pwdLastSet", PasswordLastSet);
@@ -989,6 +993,22 @@ namespace PelveTra.ActiveDirectory {
 			}
 		}
 
+		/// <summary>
+		/// Local Use Only Function to read a 64-bit directory value. Search results hold it as a long,
+		/// but a DirectoryEntry holds it as an IADsLargeInteger object, which Convert cannot read, so
+		/// its two halves are joined instead.
+		/// </summary>
+		/// <param name="Value">long, IADsLargeInteger or null (read as 0)</param>
+		private static long LargeIntegerToInt64(object Value) {
+			if (Value == null || Value is IConvertible) {
+				return Convert.ToInt64(Value);
+			}
+			Type type = Value.GetType();
+			long high = (int)type.InvokeMember("HighPart", BindingFlags.GetProperty, null, Value, null);
+			uint low = (uint)(int)type.InvokeMember("LowPart", BindingFlags.GetProperty, null, Value, null);
+			return (high << 32) | low;
+		}
+
 		#region Helper Functions
 		/// <summary>
 		/// Local Use Only Function to preset a group from a ActiveDirectory.ResultPropertyCollection for assignment
@@ -1071,9 +1091,11 @@ namespace PelveTra.ActiveDirectory {
 					// Only the value of the first name component is kept. For example,
 					// "CN=Sales,OU=Groups,DC=example,DC=com" gives start = 3 and the first comma
 					// at 8, so length = 5 and the result is "Sales". The search starts at index 1.
+					// An escaped comma is part of the value, and the escapes are taken off, so
+					// "CN=Team\, East,OU=Groups,..." gives "Team, East".
 					int start = s.IndexOf("=", 1) + 1;
-					int length = s.IndexOf(",", 1) - start;
-					MemberOf.Add(s.Substring(start, length));
+					int length = Regex.Match(s, @"(?<!\\),").Index - start;
+					MemberOf.Add(Regex.Replace(s.Substring(start, length), @"\\(.)", "$1"));
 				}
 			}
 			if (Collection.Contains("initials")) {
@@ -1102,10 +1124,10 @@ namespace PelveTra.ActiveDirectory {
 			}
 			if (Collection.Contains("accountExpires")) {   //IF members dictionary contains the accountExpires
 				long longaccountexpires = Convert.ToInt64(Convert.ToInt64(Collection["accountExpires"][0]));
-				// Negative values and values above the upper bound both become DateTime.MaxValue.
-				// In-range values are converted from file time to local time, and .Date drops the
-				// time of day.
-				if (longaccountexpires < 0 || longaccountexpires > 2650467743999999999) {
+				// Zero, negative values and values above the upper bound all become
+				// DateTime.MaxValue, since 0 also means never expires. In-range values are
+				// converted from file time to local time, and .Date drops the time of day.
+				if (longaccountexpires <= 0 || longaccountexpires > 2650467743999999999) {
 					this.AccountExpires = DateTime.MaxValue;
 				} else {
 					this.AccountExpires = DateTime.FromFileTime(longaccountexpires).Date;
@@ -1217,8 +1239,8 @@ namespace PelveTra.ActiveDirectory {
 					// Same first-component parsing as the search-result overload:
 					// "CN=Sales,OU=Groups,..." gives "Sales".
 					int start = s.IndexOf("=", 1) + 1;
-					int length = s.IndexOf(",", 1) - start;
-					MemberOf.Add(s.Substring(start, length));
+					int length = Regex.Match(s, @"(?<!\\),").Index - start;
+					MemberOf.Add(Regex.Replace(s.Substring(start, length), @"\\(.)", "$1"));
 				}
 			}
 			if (Collection.Contains("initials")) {
@@ -1242,12 +1264,12 @@ namespace PelveTra.ActiveDirectory {
 			}
 			if (Collection.Contains("pwdLastSet")) {
 				// Same collapse as above: only 0 stays 0, and everything else becomes -1.
-				this.PasswordLastSet = (Convert.ToInt64(Collection["pwdLastSet"][0]) == 0) ? 0 : -1;
+				this.PasswordLastSet = (LargeIntegerToInt64(Collection["pwdLastSet"][0]) == 0) ? 0 : -1;
 			}
 			if (Collection.Contains("accountExpires")) {   //IF members dictionary contains the accountExpires
-				long longaccountexpires = Convert.ToInt64(Convert.ToInt64(Collection["accountExpires"][0]));
+				long longaccountexpires = LargeIntegerToInt64(Collection["accountExpires"][0]);
 				// Same range rule as above: values out of range mean no expiry.
-				if (longaccountexpires < 0 || longaccountexpires > 2650467743999999999) {
+				if (longaccountexpires <= 0 || longaccountexpires > 2650467743999999999) {
 					this.AccountExpires = DateTime.MaxValue;
 				} else {
 					this.AccountExpires = DateTime.FromFileTime(longaccountexpires).Date;
@@ -1318,18 +1340,24 @@ namespace PelveTra.ActiveDirectory {
 		/// it is nested in, recursively.
 		/// </summary>
 		/// <param name="GroupName">Common name of the group to start from.</param>
-		private List<string> PopulateMemberOf(string GroupName) {
+		/// <param name="Visited">Groups already expanded, so a nesting cycle ends there.</param>
+		private List<string> PopulateMemberOf(string GroupName, List<string> Visited) {
 			List<string> groupMembers = new List<string>();
 
 			// Groups are looked up by cn. Each parent group is expanded depth-first before the
 			// group itself is added, and duplicates are skipped, so the list is ordered from the
-			// outermost groups to the starting group.
+			// outermost groups to the starting group. A group that cannot be found, or that was
+			// already expanded, gives an empty list.
+			if (Visited.Contains(GroupName)) {
+				return groupMembers;
+			}
+			Visited.Add(GroupName);
 			Group group = Search.ForGroup("cn", GroupName);
 			if (group == null) {
-				return null;
+				return groupMembers;
 			}
 			foreach (string groupMember in group.MemberOf) {
-				List<string> nestedGroups = PopulateMemberOf(Search.ForGroupName(groupMember));
+				List<string> nestedGroups = PopulateMemberOf(Search.ForGroupName(groupMember), Visited);
 				foreach (string nestedGroup in nestedGroups) {
 					if (!groupMembers.Contains(nestedGroup)) {
 						groupMembers.Add(nestedGroup);
@@ -1337,8 +1365,7 @@ namespace PelveTra.ActiveDirectory {
 				}
 			}
 
-			// The starting group is added last, and only once, even if a nesting cycle has already
-			// reached it.
+			// The starting group is added last, and only once.
 			if (!groupMembers.Contains(GroupName))
 				groupMembers.Add(GroupName);
 

@@ -42,12 +42,14 @@ namespace System.DirectoryServices
 			: this(path, username, password, AuthenticationTypes.Secure) { }
 
 		/// <summary>
-		/// Takes LDAP://[server[:port]/]DN, LDAP://RootDSE and LDAP://server for the domain root.
+		/// Takes LDAP://[server[:port]/]DN, LDAP://RootDSE and LDAP://server for the domain root. A
+		/// '/' in the DN is escaped as "\/".
 		/// </summary>
 		public DirectoryEntry(string path, string username, string password, AuthenticationTypes authenticationType)
 		{
 			string rest = path.Substring("LDAP://".Length);
-			int slash = rest.IndexOf('/');
+			int equals = rest.IndexOf('=');
+			int slash = rest.LastIndexOf('/', equals < 0 ? rest.Length - 1 : equals);
 			if (slash >= 0)
 			{
 				server = rest.Substring(0, slash);
@@ -59,6 +61,7 @@ namespace System.DirectoryServices
 				server = rest;
 			if ("RootDSE".Equals(dn, StringComparison.OrdinalIgnoreCase))
 				dn = "";
+			dn = dn?.Replace("\\/", "/");
 			this.Username = username;
 			this.Password = password;
 			this.authenticationType = authenticationType;
@@ -230,10 +233,19 @@ namespace System.DirectoryServices
 
 		public void Dispose() { }
 
+		/// <summary>
+		/// As in ADSI, a 64-bit value is held as a large-integer object here, not as a long.
+		/// </summary>
 		internal void Load(LdapEntry entry)
 		{
 			foreach (LdapAttribute attribute in entry.getAttributeSet())
-				properties[LdapAttribute.getBaseName(attribute.Name)].Load(ResultPropertyCollection.Values(attribute));
+			{
+				object[] values = ResultPropertyCollection.Values(attribute);
+				for (int i = 0; i < values.Length; i++)
+					if (values[i] is long)
+						values[i] = new LargeInteger((long)values[i]);
+				properties[LdapAttribute.getBaseName(attribute.Name)].Load(values);
+			}
 		}
 
 		/// <summary>

@@ -121,11 +121,13 @@ namespace System.DirectoryServices
 		}
 	}
 
-	public class SearchResultCollection : ReadOnlyCollectionBase
+	public class SearchResultCollection : ReadOnlyCollectionBase, IDisposable
 	{
 		internal SearchResultCollection(List<SearchResult> results)
 		{
 			InnerList.AddRange(results);
 		}
+
+		public void Dispose() { }
 	}
 }

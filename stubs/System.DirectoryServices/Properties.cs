@@ -88,6 +88,22 @@ namespace System.DirectoryServices
 		}
 	}
 
+	/// <summary>
+	/// An entry's 64-bit value, split in two as ADSI's IADsLargeInteger holds it.
+	/// </summary>
+	internal class LargeInteger
+	{
+		internal LargeInteger(long value)
+		{
+			HighPart = (int)(value >> 32);
+			LowPart = (int)value;
+		}
+
+		public int HighPart { get; }
+
+		public int LowPart { get; }
+	}
+
 	public class ResultPropertyCollection
 	{
 		Dictionary<string, ResultPropertyValueCollection> properties = new Dictionary<string, ResultPropertyValueCollection>(StringComparer.OrdinalIgnoreCase);
