@@ -46,9 +46,9 @@ namespace PelveTra.ActiveDirectory
 		{
 			try
 			{
-				string[] DotSeperatedDomainParts = GetDNDomainName().Split(',');
+				string[] DomainParts = GetDNDomainName().Split(',');
 				string result = string.Empty;
-				foreach (string part in DotSeperatedDomainParts)
+				foreach (string part in DomainParts)
 				{
 					if (result != string.Empty)
 						result += ".";
@@ -80,15 +80,15 @@ namespace PelveTra.ActiveDirectory
 			StringBuilder SB = new StringBuilder();
 			try
 			{
-				SB.Append(string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", (short)ObjectGUID[0], (short)ObjectGUID[1], (short)ObjectGUID[2], (short)ObjectGUID[3]));
+				SB.Append(string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", ObjectGUID[0], ObjectGUID[1], ObjectGUID[2], ObjectGUID[3]));
 				SB.Append("-");
-				SB.Append(string.Format("{0:X2}{1:X2}", (short)ObjectGUID[4], (short)ObjectGUID[5]));
+				SB.Append(string.Format("{0:X2}{1:X2}", ObjectGUID[4], ObjectGUID[5]));
 				SB.Append("-");
-				SB.Append(string.Format("{0:X2}{1:X2}", (short)ObjectGUID[6], (short)ObjectGUID[7]));
+				SB.Append(string.Format("{0:X2}{1:X2}", ObjectGUID[6], ObjectGUID[7]));
 				SB.Append("-");
-				SB.Append(string.Format("{0:X2}{1:X2}", (short)ObjectGUID[8], (short)ObjectGUID[9]));
+				SB.Append(string.Format("{0:X2}{1:X2}", ObjectGUID[8], ObjectGUID[9]));
 				SB.Append("-");
-				SB.Append(string.Format("{0:X2}{1:X2}{2:X2}{3:X2}{4:X2}{5:X2}", (short)ObjectGUID[10], (short)ObjectGUID[11], (short)ObjectGUID[12], (short)ObjectGUID[13], (short)ObjectGUID[14], (short)ObjectGUID[15]));
+				SB.Append(string.Format("{0:X2}{1:X2}{2:X2}{3:X2}{4:X2}{5:X2}", ObjectGUID[10], ObjectGUID[11], ObjectGUID[12], ObjectGUID[13], ObjectGUID[14], ObjectGUID[15]));
 			}
 			catch { throw; }
 			return SB.ToString();
@@ -106,7 +106,7 @@ namespace PelveTra.ActiveDirectory
 				foreach (byte b in ObjectGUID)
 				{
 					SB.Append(@"\");
-					SB.Append(string.Format("{0:X2}", (short)b));
+					SB.Append(string.Format("{0:X2}", b));
 				}
 			}
 			catch { throw; }
@@ -126,10 +126,10 @@ namespace PelveTra.ActiveDirectory
 			try
 			{
 				SB.Append(ObjectSID[0].ToString());
-				subauthorityCount = Convert.ToInt16(ObjectSID[1]);
+				subauthorityCount = ObjectSID[1];
 				if ((ObjectSID[2] != 0) || (ObjectSID[3] != 0))
 				{
-					string sAuth = string.Format("0x{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}{5:x2}", (short)ObjectSID[2], (short)ObjectSID[3], (short)ObjectSID[4], (short)ObjectSID[5], (short)ObjectSID[6], (short)ObjectSID[7]);
+					string sAuth = string.Format("0x{0:x2}{1:x2}{2:x2}{3:x2}{4:x2}{5:x2}", ObjectSID[2], ObjectSID[3], ObjectSID[4], ObjectSID[5], ObjectSID[6], ObjectSID[7]);
 					SB.Append("-");
 					SB.Append(sAuth);
 				}
