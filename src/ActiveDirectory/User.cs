@@ -1123,7 +1123,7 @@ namespace PelveTra.ActiveDirectory {
 				this.PasswordLastSet = (Convert.ToInt64(Collection["pwdLastSet"][0]) == 0) ? 0 : -1;
 			}
 			if (Collection.Contains("accountExpires")) {   //IF members dictionary contains the accountExpires
-				long longaccountexpires = Convert.ToInt64(Convert.ToInt64(Collection["accountExpires"][0]));
+				long longaccountexpires = Convert.ToInt64(Collection["accountExpires"][0]);
 				// Zero, negative values and values above the upper bound all become
 				// DateTime.MaxValue, since 0 also means never expires. In-range values are
 				// converted from file time to local time, and .Date drops the time of day.
@@ -1656,7 +1656,7 @@ namespace PelveTra.ActiveDirectory {
 		///  = TRUE/FALSE to disallow/allow.
 		/// </param>
 		public static void SetFlag_CannotChangePassword(string ObjectSIDString, bool Value) {
-			Guid objectGuid = new Guid("{AB721A53-1E2F-11D0-9819-00AA0040529B}");
+			Guid changePasswordGuid = new Guid("{AB721A53-1E2F-11D0-9819-00AA0040529B}");
 			bool isModified = false;
 			try {
 				using (DirectoryEntry deUser = Search.ForDirectoryEntry("objectSid", ObjectSIDString)) {
@@ -1667,16 +1667,15 @@ namespace PelveTra.ActiveDirectory {
 					AuthorizationRuleCollection rules = sec.GetAccessRules(true, true, typeof(NTAccount));
 					foreach (ActiveDirectoryAccessRule ace in rules) {
 						// Only the ACEs for the change password right are of interest.
-						if (ace.ObjectType == objectGuid) {
+						if (ace.ObjectType == changePasswordGuid) {
 							// If the ACE for the user object has the Deny of the objectType for change password
 							// we change the accesscontrol type based on the Value parameter / boolean setting
 							// from TRUE/FALSE.
 							if (string.Equals(ace.IdentityReference.Value, "EVERYONE", StringComparison.OrdinalIgnoreCase) || ace.IdentityReference.Value == @"NT AUTHORITY\SELF") {
-								ActiveDirectoryAccessRule modifiedRule = null;
 								// A Deny rule is rebuilt with the same identity, rights, object
 								// type and inheritance as the matched rule. Value true adds that
 								// Deny, and false removes it.
-								modifiedRule = new ActiveDirectoryAccessRule(
+								ActiveDirectoryAccessRule modifiedRule = new ActiveDirectoryAccessRule(
 														ace.IdentityReference,
 														ace.ActiveDirectoryRights,
 														AccessControlType.Deny,
