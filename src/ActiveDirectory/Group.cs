@@ -59,7 +59,7 @@ namespace PelveTra.ActiveDirectory
 		}
 		#endregion
 
-		#region Maped
+		#region Mapped
         public DateTime Changed
         {
             get
@@ -273,12 +273,12 @@ namespace PelveTra.ActiveDirectory
 			List<string> RemoveKeys = new List<string>();
 			try
 			{
-				using (DirectoryEntry Group = Search.ForDirectoryEntry("objectSid", this.ObjectSIDString))
+				using (DirectoryEntry groupEntry = Search.ForDirectoryEntry("objectSid", this.ObjectSIDString))
 				{
 					// Compared against the stored value, so an unchanged name is not written back.
-					if ((!object.Equals(this.SAMAccountName, Group.Properties["sAMAccountName"].Value)) && (_PropertiesLoaded.Contains("sAMAccountName")))
+					if ((!object.Equals(this.SAMAccountName, groupEntry.Properties["sAMAccountName"].Value)) && (_PropertiesLoaded.Contains("sAMAccountName")))
 					{
-						Group.Properties["sAMAccountName"].Value = this.SAMAccountName;
+						groupEntry.Properties["sAMAccountName"].Value = this.SAMAccountName;
 					}
 					foreach (string key in this.MemberActions.Keys)
 					{
@@ -286,18 +286,18 @@ namespace PelveTra.ActiveDirectory
 						{
 							// Members are passed as LDAP paths built from their distinguished
 							// names, in which a '/' is escaped as "\/".
-							Group.Invoke("Add", "LDAP://" + key.Replace("/", "\\/"));
+							groupEntry.Invoke("Add", "LDAP://" + key.Replace("/", "\\/"));
 							AddKeys.Add(key);
 						}
 						else if (MemberActions[key] == MemberAction.Remove)
 						{
-							Group.Invoke("Remove", "LDAP://" + key.Replace("/", "\\/"));
+							groupEntry.Invoke("Remove", "LDAP://" + key.Replace("/", "\\/"));
 							RemoveKeys.Add(key);
 						}
 					}
 					// Local state is updated only after the directory accepts the commit, so a
 					// failed save can be retried with the same queue.
-					Group.CommitChanges();
+					groupEntry.CommitChanges();
 					foreach (string key in AddKeys)
 					{
 						this.MemberActions[key] = MemberAction.None;
@@ -309,10 +309,10 @@ namespace PelveTra.ActiveDirectory
 					// The rename runs after the membership commit because renaming changes the
 					// entry's distinguished name; only the "CN=" relative name is replaced and the
 					// container stays the same.
-					if ((_PropertiesLoaded.Contains("cn")) && (!object.Equals(Group.Properties["cn"].Value, this.CommonName)))
+					if ((_PropertiesLoaded.Contains("cn")) && (!object.Equals(groupEntry.Properties["cn"].Value, this.CommonName)))
 					{
-						Group.Rename("CN=" + this.CommonName);
-						Group.CommitChanges();
+						groupEntry.Rename("CN=" + this.CommonName);
+						groupEntry.CommitChanges();
 					}
 				}
 			}
