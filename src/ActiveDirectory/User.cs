@@ -1365,9 +1365,8 @@ namespace PelveTra.ActiveDirectory {
 				}
 			}
 
-			// The starting group is added last, and only once.
-			if (!groupMembers.Contains(GroupName))
-				groupMembers.Add(GroupName);
+			// The starting group is added last. It is already visited, so no nested list holds it.
+			groupMembers.Add(GroupName);
 
 			return groupMembers;
 		}
